@@ -14,4 +14,10 @@ public sealed record UpdaterPayload(
     int    AppPid,
     string TargetDir,
     string LogDir,
-    string ManifestVersion);
+    string ManifestVersion)
+{
+    /// <summary>
+    /// The value of the updater's --payload argument: this record as JSON, in base64.
+    /// </summary>
+    public string ToBase64() => Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(JsonSerializer.Serialize(this)));
+}

@@ -41,7 +41,7 @@ namespace ResonanceCloudBridge.Handlers
 
         public bool IsConnected => _currentDevice != null && _inPipe != null && _outPipe != null;
 
-        public void StartMonitoringAsync() {
+        public Task StartMonitoringAsync() {
             cts = new CancellationTokenSource();
 
             if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows)) {
@@ -53,6 +53,7 @@ namespace ResonanceCloudBridge.Handlers
             // The same handler runs once at start with null event args, so a device that was
             // plugged in before the watchers started is still found.
             OnUsbDeviceInserted(this, null); //Check if device is already connected
+            return MonitorDeviceAsync();
         }
 
         [System.Runtime.Versioning.SupportedOSPlatform("windows")]

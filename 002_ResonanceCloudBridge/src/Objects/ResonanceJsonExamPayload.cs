@@ -36,6 +36,99 @@ namespace ResonanceCloudBridge.Objects
         public List<ResonanceJsonExamAttachment> Attachments { get; set; } = new List<ResonanceJsonExamAttachment>();
     }
 
+    public class ResonanceJsonExamSubject
+    {
+        [JsonPropertyName("guid")]
+        public String Guid { get; set; } = String.Empty;
+
+        [JsonPropertyName("student_id")]
+        public String StudentId { get; set; } = String.Empty;
+
+        [JsonPropertyName("subject_id")]
+        public String SubjectId { get; set; } = String.Empty;
+
+        [JsonPropertyName("firstname")]
+        public String Firstname { get; set; } = String.Empty;
+
+        [JsonPropertyName("lastname")]
+        public String Lastname { get; set; } = String.Empty;
+
+        /// <summary>
+        /// yyyy-MM-dd, or empty when unknown.
+        /// </summary>
+        [JsonPropertyName("birthdate")]
+        public String Birthdate { get; set; } = String.Empty;
+
+        [JsonPropertyName("gender")]
+        public String Gender { get; set; } = String.Empty;
+
+        [JsonPropertyName("homeroom_teacher")]
+        public String HomeroomTeacher { get; set; } = String.Empty;
+    }
+
+    public class ResonanceJsonExamExamination
+    {
+        [JsonPropertyName("name")]
+        public String Name { get; set; } = String.Empty;
+
+        [JsonPropertyName("version")]
+        public Int32 Version { get; set; }
+
+        [JsonPropertyName("code")]
+        public Int32 Code { get; set; }
+
+        [JsonPropertyName("exam_guid")]
+        public String ExamGuid { get; set; } = String.Empty;
+
+        [JsonPropertyName("date")]
+        public String Date { get; set; } = String.Empty;
+
+        [JsonPropertyName("time")]
+        public String Time { get; set; } = String.Empty;
+
+        [JsonPropertyName("device")]
+        public ResonanceJsonExamDevice? Device { get; set; }
+
+        [JsonPropertyName("exam_data")]
+        public ResonanceJsonExamExamData? ExamData { get; set; }
+    }
+
+    /// <summary>
+    /// One picture; Data holds it as base64 when Base64 is true.
+    /// </summary>
+    public class ResonanceJsonExamAttachment
+    {
+        [JsonPropertyName("attachment_guid")]
+        public String AttachmentGuid { get; set; } = String.Empty;
+
+        [JsonPropertyName("type")]
+        public String Type { get; set; } = String.Empty;
+
+        [JsonPropertyName("exam_guid")]
+        public String ExamGuid { get; set; } = String.Empty;
+
+        [JsonPropertyName("original_file_format")]
+        public String OriginalFileFormat { get; set; } = String.Empty;
+
+        [JsonPropertyName("base64")]
+        public Boolean Base64 { get; set; }
+
+        [JsonPropertyName("base64_size")]
+        public Int32 Base64Size { get; set; }
+
+        [JsonPropertyName("size")]
+        public Int32 Size { get; set; }
+
+        [JsonPropertyName("data")]
+        public String Data { get; set; } = String.Empty;
+
+        [JsonPropertyName("width")]
+        public Int32 Width { get; set; }
+
+        [JsonPropertyName("height")]
+        public Int32 Height { get; set; }
+    }
+
     public class ResonanceJsonExamDevice
     {
         [JsonPropertyName("serial_number")]

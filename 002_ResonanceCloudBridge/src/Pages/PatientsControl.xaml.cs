@@ -245,7 +245,7 @@ namespace ResonanceCloudBridge.Pages
                         Guid = Guid.NewGuid().ToString(),
                         ExpectedResponseType = "transferCompleted",
                         InternalOnly = false,
-                        Url = "https://cloud-data.example/api/ActionPayloadUpload",
+                        Url = $"{MainWorker.CloudUrl}/api/ActionPayloadUpload",
                         Method = "post",
                         Headers =
                         {
@@ -432,7 +432,7 @@ namespace ResonanceCloudBridge.Pages
                 Guid = Guid.NewGuid().ToString(),
                 ExpectedResponseType = "subjectList",
                 InternalOnly = false,
-                Url = "https://cloud-data.example/api/ActionGetPatientList",
+                Url = $"{MainWorker.CloudUrl}/api/ActionGetPatientList",
                 Method = "get",
                 Timeout = 5000,
                 Headers =
@@ -709,7 +709,7 @@ namespace ResonanceCloudBridge.Pages
                 Guid = Guid.NewGuid().ToString(),
                 ExpectedResponseType = "transferState",
                 InternalOnly = false,
-                Url = "https://cloud-data.example/api/IntegrationEvent",
+                Url = $"{MainWorker.CloudUrl}/api/IntegrationEvent",
                 Method = "get"
             };
             transferStateRequest.Headers.Add("APIAccessKey", "YOUR_API_ACCESS_KEY");
@@ -862,6 +862,19 @@ namespace ResonanceCloudBridge.Pages
                 UploadSingleButton.IsEnabled = CanEnableUploadSingleButton();
                 UploadSingleButton.Opacity = CanEnableUploadSingleButton() ? 1.0 : 0.3;
             }
+        }
+        /// <summary>
+        /// Runs on the UI thread once an upload's polls have ended. The polls may have deleted
+        /// patients, so the list is loaded again.
+        /// </summary>
+        private void OnUploadTasksCompletion(bool single)
+        {
+            MainWorker.UploadInProgress = false;
+
+            LoadPatientsList();
+
+            UploadSingleButton.IsEnabled = CanEnableUploadSingleButton();
+            UploadSingleButton.Opacity = CanEnableUploadSingleButton() ? 1.0 : 0.3;
         }
         public static bool CanEnableDeleteButton() => MainWorker.EmptyPatientsCount > 0;
 

@@ -112,9 +112,9 @@ namespace ResonanceCloudBridge.Handlers
             }
 
             int length = FindPacket(data, iStk);
-            // FindPacket reports only the length, so the header size is inferred from it. A 2-byte
-            // frame can't exceed 0xFFFF, but a length of exactly 0xFFFF is read here as 3 bytes.
-            int header = length >= 0xFFFF ? 3 : 2;
+            // FindPacket reports only the length, so the header size is inferred from it: as in
+            // EncodeJson, only a length above 0xFFFF has 3 bytes.
+            int header = length > 0xFFFF ? 3 : 2;
 
             Byte[] rawPayload = new Byte[length];
             Buffer.BlockCopy(data, iStk + 2 + header, rawPayload, 0, length);

@@ -794,22 +794,23 @@ namespace ResonanceCloudBridge.Pages
 
                 // A transfer counts as pending until both flags are 1.
                 IQueryable<CloudTransferLog>? notUploadedTransferKeys = context.CloudTransferLog.Where(t => t.Uploaded == 0 || t.Succeeded == 0);
-                // The query is built lazily. Any and RemoveRange each run it against the current
-                // database state. A patient qualifies only if it has exams and no exam or picture
-                // is unstamped or tied to a pending transfer.
+                // The query is built lazily. Any, Count and RemoveRange each run it against the
+                // current database state. A patient qualifies only if it has exams and none of its
+                // exams, nor any picture of those exams, is unstamped or tied to a pending transfer.
                 IQueryable<Patients>? toDelete = context.Patients
                     .Where(p => context.Exams.Any(e => e.PatientId == p.Guid) &&
-                                !context.Exams.Any(e => e.TransferIdKey == null || e.TransferIdKey == "" ||
+                                !context.Exams.Any(e => e.PatientId == p.Guid && (e.TransferIdKey == null || e.TransferIdKey == "" ||
                                                         notUploadedTransferKeys.Any(t => t.TransferIdKey == e.TransferIdKey) ||
-                                                        context.ExamsData.Any(d => d.TransferIdKey == null || d.TransferIdKey == "" ||
-                                                                                   notUploadedTransferKeys.Any(t => t.TransferIdKey == d.TransferIdKey))));
+                                                        context.ExamsData.Any(d => d.ExamId == e.Guid && (d.TransferIdKey == null || d.TransferIdKey == "" ||
+                                                                                   notUploadedTransferKeys.Any(t => t.TransferIdKey == d.TransferIdKey))))));
 
                 if (toDelete.Any())
                 {
+                    // Counted before the deletion, after which the query finds none.
+                    int deletedCount = toDelete.Count();
                     context.Patients.RemoveRange(toDelete);
                     await context.SaveChangesAsync(cts);
-                    // Count() runs the query again after the deletion has been saved.
-                    Console.WriteLine($"Deleted {toDelete.Count()} patient(s) linked to transferId {transferIdKey}");
+                    Console.WriteLine($"Deleted {deletedCount} patient(s) linked to transferId {transferIdKey}");
                 }
                 else
                 {

@@ -196,6 +196,18 @@ namespace ResonanceCloudBridge.Pages
         }
         private void PatientExamsListBox_Selected(object sender, RoutedEventArgs e)
         {
+            if (PatientExamsListBox.SelectedItem is not Exams selectedExam || MainWorker.SelectedPatient is null)
+            {
+                return;
+            }
+
+            // The exams were loaded with their pictures but not their patient, which is the
+            // selected one; the viewer's title shows it.
+            selectedExam.Patient = MainWorker.SelectedPatient;
+
+            OtoscopyViewer viewer = new() { Owner = Window.GetWindow(this) };
+            viewer.Init(selectedExam);
+            viewer.Show();
         }
         /// <summary>
         /// An empty or null list means every patient that has at least one exam. Payloads are sent

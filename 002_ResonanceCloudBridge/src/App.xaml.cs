@@ -14,9 +14,14 @@ namespace ResonanceCloudBridge
     public partial class App : Application
     {
         /// <summary>
+        /// The app's data folder, where the store is.
+        /// </summary>
+        private static string DataFolder => Path.GetDirectoryName(ResonanceContext.DatabasePath)!;
+
+        /// <summary>
         /// Holds the version that was answered with Don't ask again.
         /// </summary>
-        private static string DontAskAgainFile => Path.Combine(Path.GetDirectoryName(ResonanceContext.DatabasePath)!, "update-dont-ask.txt");
+        private static string DontAskAgainFile => Path.Combine(DataFolder, "update-dont-ask.txt");
 
         protected override void OnStartup(StartupEventArgs e)
         {
@@ -84,7 +89,7 @@ namespace ResonanceCloudBridge
                     string.Empty,
                     Environment.ProcessId,
                     appFolder,
-                    Path.Combine(Path.GetDirectoryName(ResonanceContext.DatabasePath)!, "logs"),
+                    Path.Combine(DataFolder, "logs"),
                     latest);
 
                 Process.Start(new ProcessStartInfo(Path.Combine(appFolder, "ResonanceCloudBridgeUpdater.exe"), $"--payload {payload.ToBase64()}")

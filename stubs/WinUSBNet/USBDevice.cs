@@ -1,7 +1,10 @@
 // Stand-in for the MadWizard.WinUSBNet library (WinUSB devices on Windows), which NuGet does not
 // serve. It holds only what UsbDeviceHandler calls. The USB device is played by a program that
 // listens on TCP: the environment variable RESONANCE_USB_STUB=host:port names it, and without it
-// no device is found. Both pipes share the one loopback connection.
+// no device is found. Both pipes share the one loopback connection, which keeps USB's transfer
+// boundaries: each bulk transfer, either way, travels as a 4-byte big-endian length followed by
+// its bytes.
+using System.Buffers.Binary;
 using System.ComponentModel;
 using System.Net.Sockets;
 
@@ -52,9 +55,9 @@ namespace MadWizard.WinUSBNet
         public USBPipePolicy Policy { get; } = new();
 
         /// <summary>
-        /// Returns what the peer has sent, or 0 once it has closed. When nothing comes within
-        /// PipeTransferTimeout it throws as WinUSB does, with the semaphore timeout (Win32 error
-        /// 121) two levels down.
+        /// Returns one whole transfer of the peer, waiting for all of its bytes, or 0 once the peer
+        /// has closed. When no transfer begins within PipeTransferTimeout it throws as WinUSB
+        /// does, with the semaphore timeout (Win32 error 121) two levels down.
         /// </summary>
         public int Read(byte[] buffer)
         {
@@ -66,7 +69,21 @@ namespace MadWizard.WinUSBNet
             }
             try
             {
-                return _socket.Receive(buffer);
+                byte[] header = new byte[4];
+                if (!ReceiveAll(header, header.Length))
+                {
+                    return 0;
+                }
+                int length = BinaryPrimitives.ReadInt32BigEndian(header);
+                if (length < 0 || length > buffer.Length)
+                {
+                    throw new USBException($"A transfer of {length} bytes does not fit the {buffer.Length}-byte buffer.", null);
+                }
+                if (!ReceiveAll(buffer, length))
+                {
+                    throw new USBException("The device closed within a transfer.", null);
+                }
+                return length;
             }
             catch (SocketException ex)
             {
@@ -74,11 +91,34 @@ namespace MadWizard.WinUSBNet
             }
         }
 
+        /// <summary>
+        /// Fills the first count bytes of buffer; false when the peer closes first.
+        /// </summary>
+        private bool ReceiveAll(byte[] buffer, int count)
+        {
+            for (int done = 0; done < count;)
+            {
+                int got = _socket.Receive(buffer, done, count - done, SocketFlags.None);
+                if (got == 0)
+                {
+                    return false;
+                }
+                done += got;
+            }
+            return true;
+        }
+
+        /// <summary>
+        /// Sends buffer as one transfer.
+        /// </summary>
         public void Write(byte[] buffer)
         {
+            byte[] transfer = new byte[4 + buffer.Length];
+            BinaryPrimitives.WriteInt32BigEndian(transfer, buffer.Length);
+            buffer.CopyTo(transfer, 4);
             try
             {
-                _socket.Send(buffer);
+                _socket.Send(transfer);
             }
             catch (SocketException ex)
             {

@@ -1,3 +1,4 @@
+using System.Buffers.Binary;
 using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Sockets;
@@ -10,7 +11,8 @@ namespace ResonanceCloudBridge.Tests;
 
 /// <summary>
 /// The test plays the device on a loopback listener named by RESONANCE_USB_STUB and drives a real
-/// UsbDeviceHandler, as ResonanceDeviceControl starts it.
+/// UsbDeviceHandler, as ResonanceDeviceControl starts it. Each transfer travels as a 4-byte
+/// big-endian length and its bytes, as stubs/WinUSBNet sends it.
 /// </summary>
 public class DeviceLinkTests
 {
@@ -57,13 +59,18 @@ public class DeviceLinkTests
         Assert.True(second.LastConnection > first.LastConnection);
 
         // A ping is answered with its expected response type and guid, and not raised as data.
-        await stream.WriteAsync(RequestFrame(new ResonanceJsonRequest { RequestType = "ping", Guid = "ping-1", ExpectedResponseType = "pong" }));
+        await SendAsync(stream, RequestFrame(new ResonanceJsonRequest { RequestType = "ping", Guid = "ping-1", ExpectedResponseType = "pong" }));
         var reply = (ResonanceJsonResponse)await ReadFrameAsync(stream, f => f is ResonanceJsonResponse);
         Assert.Equal(("pong", "ping", "ping-1"), (reply.ResponseType, reply.OriginalRequest, reply.OriginalRequestGUID));
         Assert.DoesNotContain(_received, d => d is ResonanceJsonRequest);
 
+        // A request above 0xFFFF bytes (3 length bytes) arrives as one transfer and is answered.
+        await SendAsync(stream, RequestFrame(new ResonanceJsonRequest { RequestType = "ping", Guid = "ping-2", ExpectedResponseType = "pong", Body = new string('x', 200_000) }));
+        reply = (ResonanceJsonResponse)await ReadFrameAsync(stream, f => f is ResonanceJsonResponse);
+        Assert.Equal("ping-2", reply.OriginalRequestGUID);
+
         // A request of an unknown type is reported as an error.
-        await stream.WriteAsync(RequestFrame(new ResonanceJsonRequest { RequestType = "reboot", Guid = "r-1" }));
+        await SendAsync(stream, RequestFrame(new ResonanceJsonRequest { RequestType = "reboot", Guid = "r-1" }));
         await Until(() => _errors.Contains("Unknown request type: reboot"));
 
         // ActualTime carries the selected language.
@@ -76,34 +83,43 @@ public class DeviceLinkTests
         int before = _received.Count;
         byte[] payload = new byte[16];
         Encoding.UTF8.GetBytes(serial).CopyTo(payload, 0);
-        await stream.WriteAsync(ResonanceProtocolHandler.EncodeCommand(new ResonanceCommandPacket { ID = (byte)ResonanceCommandType.Identification, Payload = payload }));
+        await SendAsync(stream, ResonanceProtocolHandler.EncodeCommand(new ResonanceCommandPacket { ID = (byte)ResonanceCommandType.Identification, Payload = payload }));
         // The data is raised after the device is saved.
         await Until(() => _received.Count > before);
     }
 
-    /// <summary>
-    /// A request frame has a command packet's layout, with ID 0x61 and the JSON plus a trailing
-    /// zero as its payload.
-    /// </summary>
-    private static byte[] RequestFrame(ResonanceJsonRequest request)
+    private static async Task SendAsync(NetworkStream stream, byte[] transfer)
     {
-        byte[] json = JsonSerializer.SerializeToUtf8Bytes(request);
-        return ResonanceProtocolHandler.EncodeCommand(new ResonanceCommandPacket { ID = 0x61, Payload = [.. json, 0] });
+        byte[] length = new byte[4];
+        BinaryPrimitives.WriteInt32BigEndian(length, transfer.Length);
+        await stream.WriteAsync((byte[])[.. length, .. transfer]);
     }
 
     /// <summary>
-    /// Reads the bridge's frames (all with 2 length bytes) until one matches.
+    /// A request frame: STK, ID 0x61, 2 length bytes (3 above 0xFFFF), the JSON plus a trailing
+    /// zero, its XOR and ETK.
+    /// </summary>
+    private static byte[] RequestFrame(ResonanceJsonRequest request)
+    {
+        byte[] payload = [.. JsonSerializer.SerializeToUtf8Bytes(request), 0];
+        int n = payload.Length;
+        byte[] length = n > 0xFFFF ? [(byte)(n >> 16), (byte)(n >> 8), (byte)n] : [(byte)(n >> 8), (byte)n];
+        return [0x4B, 0x61, .. length, .. payload, ResonanceProtocolHandler.CalculateCRC(payload, 0, n), 0x6B];
+    }
+
+    /// <summary>
+    /// Reads the bridge's transfers, one frame each, until one matches.
     /// </summary>
     private static async Task<object> ReadFrameAsync(NetworkStream stream, Func<object, bool> match)
     {
         using var timeout = new CancellationTokenSource(Wait);
         while (true)
         {
-            byte[] head = new byte[4];
-            await stream.ReadExactlyAsync(head, timeout.Token);
-            byte[] rest = new byte[((head[2] << 8) | head[3]) + 2];
-            await stream.ReadExactlyAsync(rest, timeout.Token);
-            object frame = ResonanceProtocolHandler.Decode([.. head, .. rest]);
+            byte[] length = new byte[4];
+            await stream.ReadExactlyAsync(length, timeout.Token);
+            byte[] transfer = new byte[BinaryPrimitives.ReadInt32BigEndian(length)];
+            await stream.ReadExactlyAsync(transfer, timeout.Token);
+            object frame = ResonanceProtocolHandler.Decode(transfer);
             if (match(frame))
             {
                 return frame;

@@ -541,8 +541,8 @@ namespace ResonanceCloudBridge.Pages
         /// </summary>
         public static List<ResonanceJsonExam> GenerateResonanceJsonExam(Devices device, List<Patients> patients, int maxSizeInBytes = 10_485_760)
         {
-            // Every payload from one call shares this transfer id. Per-payload log rows and exam
-            // stamps all carry the same key.
+            // Each payload gets its own transfer id, which keys its log row and stamps its exams;
+            // a new one is made once a payload has been emitted.
             string transferIdKey = Guid.NewGuid().ToString();
             var payloads = new List<ResonanceJsonExam>();
 
@@ -601,6 +601,7 @@ namespace ResonanceCloudBridge.Pages
                             ExamsDataGUID = trimmedPayload.Subjects.SelectMany(s => s.Attachments.Select(a => a.AttachmentGuid)).ToList()
                         };
                         payloads.Add(serializedFinalTest);
+                        transferIdKey = Guid.NewGuid().ToString();
                     }
 
                     // This restarts the batch with the patient that overflowed. That patient is

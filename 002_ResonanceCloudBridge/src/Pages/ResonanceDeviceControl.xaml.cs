@@ -178,14 +178,15 @@ namespace ResonanceCloudBridge.Pages
         }
 
         /// <summary>
-        /// This is async void because it runs from an event. An exception thrown outside the try
-        /// blocks, such as a JSON parse error, is not caught here. Every failure inside a try sends
-        /// a reply of type "error" carrying the request GUID, so the device can match it.
+        /// This is async void because it runs from an event, so the cloud calls and the JSON parsing
+        /// of their bodies are inside the try blocks. Every failure inside a try sends a reply of
+        /// type "error" carrying the request GUID, so the device can match it.
         /// </summary>
         private async void HandleResonanceJsonRequest(ResonanceJsonRequest request, string direction)
         {
             HttpResponseMessage? httpResponse = null;
             string? response = null;
+            ResonanceCloudPatientListResponse? cloudPatientList = null;
 
             switch (request.RequestType)
             {
@@ -197,6 +198,8 @@ namespace ResonanceCloudBridge.Pages
                         httpResponse = await ResonanceCloudHandler.RequestAsync(request);
                         httpResponse.EnsureSuccessStatusCode();
                         response = await httpResponse.Content.ReadAsStringAsync();
+                        // Prepare the cloud response (cut away useless information)
+                        cloudPatientList = JsonSerializer.Deserialize<ResonanceCloudPatientListResponse>(response ?? string.Empty);
                     }
                     catch (Exception ex)
                     {
@@ -208,9 +211,6 @@ namespace ResonanceCloudBridge.Pages
                         await SendDataAsync(tErrorData);
                         break;
                     }
-
-                    // Prepare the cloud response (cut away useless information)
-                    ResonanceCloudPatientListResponse? cloudPatientList = JsonSerializer.Deserialize<ResonanceCloudPatientListResponse>(response ?? string.Empty);
 
                     // Send the encoded response to the device
                     MainWorker.AddActivityMessage("Received patient list from the cloud...");
@@ -226,16 +226,16 @@ namespace ResonanceCloudBridge.Pages
                     // Download and prepare the exam data from the device
                     MainWorker.AddActivityMessage("Uploading exam data from device to the cloud...");
 
-                    // Fix type inference for ResonanceCloudTransferSubjectDataBody
-                    var transferDataBody = JsonSerializer.Deserialize<ResonanceCloudTransferSubjectDataBody>(
-                        request.Body?.ToString() ?? string.Empty
-                    );
-                    // Swaps the raw body for the typed object before the upload, so the cloud
-                    // request is built from the parsed fields.
-                    request.Body = transferDataBody;
-
                     try
                     {
+                        // Fix type inference for ResonanceCloudTransferSubjectDataBody
+                        var transferDataBody = JsonSerializer.Deserialize<ResonanceCloudTransferSubjectDataBody>(
+                            request.Body?.ToString() ?? string.Empty
+                        );
+                        // Swaps the raw body for the typed object before the upload, so the cloud
+                        // request is built from the parsed fields.
+                        request.Body = transferDataBody;
+
                         // Upload exam data to the cloud
                         httpResponse = await ResonanceCloudHandler.RequestAsync(request);
                         httpResponse.EnsureSuccessStatusCode();
@@ -296,11 +296,11 @@ namespace ResonanceCloudBridge.Pages
         }
 
         /// <summary>
-        /// Disposes the USB handler when the control is removed. The one-second timer is not
-        /// stopped here.
+        /// Disposes the USB handler and stops the one-second timer when the control is removed.
         /// </summary>
         private void UserControl_Unloaded(object sender, RoutedEventArgs e)
         {
+            _activityTimer.Stop();
             ResonanceMedicalDevice?.Dispose();
             GC.SuppressFinalize(this);
         }

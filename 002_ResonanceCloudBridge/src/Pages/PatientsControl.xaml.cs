@@ -3,6 +3,7 @@ using ResonanceCloudBridge.Entities;
 using ResonanceCloudBridge.Handlers;
 using ResonanceCloudBridge.Objects;
 using System.Collections.ObjectModel;
+using System.Globalization;
 using System.Net.Http;
 using System.Net.Http.Json;
 using System.Text;
@@ -235,12 +236,14 @@ namespace ResonanceCloudBridge.Pages
                 // The flag is set before any request so that the upload-button checks report
                 // disabled while sending. Only OnUploadTasksCompletion is expected to clear it.
                 MainWorker.UploadInProgress = true;
-                // This is not awaited. The button change is queued on the UI thread while the
+                // This is not awaited. The button changes are queued on the UI thread while the
                 // upload continues.
                 Application.Current.Dispatcher.InvokeAsync(() =>
                 {
                     UploadSingleButton.IsEnabled = false;
                     UploadSingleButton.Opacity = 0.3;
+                    UploadAllButton.IsEnabled = false;
+                    UploadAllButton.Opacity = 0.3;
                 });
 
                 List<Task> tasks = [];
@@ -357,13 +360,13 @@ namespace ResonanceCloudBridge.Pages
                     // attempt is the 1-based number of the payload that failed. Example: failing
                     // on the 3rd of 5 gives "3/5".
                     string errorMessage = $"Failed to upload patient data {attempt}/{payloads.Count} to the cloud. ";
-                    if (payloads.Count - 1 > 0)
+                    if (attempt - 1 > 0)
                     {
                         // The deletion note appears only while some confirmation polls are still
                         // running.
                         if (tasks.Any(t => !t.IsCompleted))
                         {
-                            errorMessage += $"Deletion of {payloads.Count - 1} previously successfully uploaded patient data in progress...";
+                            errorMessage += $"Deletion of {attempt - 1} previously successfully uploaded patient data in progress...";
                         }
                     }
                     MessageBox.Show(errorMessage, "Error", MessageBoxButton.OK, MessageBoxImage.Error);
@@ -472,6 +475,7 @@ namespace ResonanceCloudBridge.Pages
             {
                 MainWorker.Log($"Failed to download patient list from cloud: {ex.Message}");
                 MessageBox.Show("Failed to download patient list from cloud.", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                DownloadAllButton.Background = Brushes.Transparent;
                 return;
             }
 
@@ -493,6 +497,7 @@ namespace ResonanceCloudBridge.Pages
             {
                 MainWorker.Log("No patients to save.");
                 MessageBox.Show("No patients to save.", "Info", MessageBoxButton.OK, MessageBoxImage.Information);
+                DownloadAllButton.Background = Brushes.Transparent;
                 return;
             }
 
@@ -660,8 +665,8 @@ namespace ResonanceCloudBridge.Pages
                         Version = 1,
                         Code = 40,
                         ExamGuid = exam.Guid,
-                        Date = exam.Timestamp.ToString("dd/MM/yyyy"),
-                        Time = exam.Timestamp.ToString("HH:mm"),
+                        Date = exam.Timestamp.ToString("dd/MM/yyyy", CultureInfo.InvariantCulture),
+                        Time = exam.Timestamp.ToString("HH:mm", CultureInfo.InvariantCulture),
                         Device = new ResonanceJsonExamDevice
                         {
                             SerialNumber = device.SerialNumber ?? ""

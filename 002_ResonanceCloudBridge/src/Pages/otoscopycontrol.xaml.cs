@@ -93,8 +93,10 @@ namespace ResonanceCloudBridge.Pages
         {
             if (Camera == null || !Camera.IsRunning)
             {
-                ManualStop = false;
+                // ManualStop is cleared only after the start, so the background loop can't start
+                // a second camera while this one is being opened.
                 StartCamera();
+                ManualStop = false;
             }
             else
             {
@@ -157,7 +159,9 @@ namespace ResonanceCloudBridge.Pages
 
         private void Camera_SnapshotFrame(object sender, NewFrameEventArgs eventArgs)
         {
-            TakePicture_Click(null, null);
+            // Raised on the capture thread; the picture is taken on the UI thread, which owns the
+            // exam's picture list.
+            Dispatcher.InvokeAsync(() => TakePicture_Click(null, null));
         }
 
         /// <summary>
@@ -302,7 +306,7 @@ namespace ResonanceCloudBridge.Pages
                 [shift, shift, shift, 0, 1]
             ]);
 
-            ImageAttributes imageAttributes = new();
+            using ImageAttributes imageAttributes = new();
             imageAttributes.SetColorMatrix(matrix, ColorMatrixFlag.Default, ColorAdjustType.Bitmap);
 
             Bitmap enhancedImage = new(image.Width, image.Height);
@@ -350,7 +354,11 @@ namespace ResonanceCloudBridge.Pages
                 ThumbnailList.ItemsSource = MainWorker.CurrentExam?.ExamsData;
             });
             using MemoryStream ms = new();
-            CurrentFrame.Save(ms, System.Drawing.Imaging.ImageFormat.Jpeg);
+            // The capture thread swaps and disposes CurrentFrame under the same lock.
+            lock (frameLock)
+            {
+                CurrentFrame.Save(ms, System.Drawing.Imaging.ImageFormat.Jpeg);
+            }
 
             string base64String = Convert.ToBase64String(ms.ToArray());
 

@@ -251,14 +251,17 @@ namespace ResonanceCloudBridge.Handlers
             // The 2 MiB buffer is reused for every read, and each packet is copied out to its
             // exact length before it is decoded.
             byte[] buffer = new byte[1024 * 2048];
+            // A reconnect starts a new loop for the new pipe, so this one ends once its own pipe
+            // is gone.
+            USBPipe? inPipe = _inPipe;
 
-            while (cts?.Token.IsCancellationRequested == false && _inPipe is not null)
+            while (cts?.Token.IsCancellationRequested == false && inPipe is not null && _inPipe == inPipe)
             {
                 try
                 {
 
                     // Wrap blocking Read() in Task.Run()
-                    int bytesRead = await Task.Run(() => _inPipe!.Read(buffer), cts?.Token ?? CancellationToken.None);
+                    int bytesRead = await Task.Run(() => inPipe.Read(buffer), cts?.Token ?? CancellationToken.None);
 
                     if (bytesRead > 0)
                     {
@@ -310,17 +313,15 @@ namespace ResonanceCloudBridge.Handlers
                 catch (Exception ex)
                 {
                     // Error 121 is raised when a read times out, and with the one-second pipe
-                    // timeout that happens whenever the device is idle. It is skipped silently.
-                    // Other errors with the same nesting are also swallowed without being
-                    // reported.
+                    // timeout that happens whenever the device is idle. It is skipped silently;
+                    // every other error is reported.
                     if (ex?.InnerException?.InnerException is Win32Exception w32ex)
                     {
                         // Handle timeout or transient errors
                         if ( w32ex.NativeErrorCode == 121)
                             continue;
                     }
-                    else
-                        DeviceErrorOccurred?.Invoke(this, $"Error reading data: {ex?.Message}");
+                    DeviceErrorOccurred?.Invoke(this, $"Error reading data: {ex?.Message}");
                 }
             }
         }
@@ -434,13 +435,15 @@ namespace ResonanceCloudBridge.Handlers
         }
 
         /// <summary>
-        /// Dispose stops and releases only the WMI watchers. It neither cancels cts nor disconnects
-        /// the device.
+        /// Dispose stops and releases the WMI watchers, cancels the read and clock loops and
+        /// disconnects the device.
         /// </summary>
         public void Dispose()
         {
             if (!_disposed)
             {
+                cts?.Cancel();
+                DisconnectDevice();
                 StopMonitoring();
                 _insertWatcher?.Dispose();
                 _removeWatcher?.Dispose();

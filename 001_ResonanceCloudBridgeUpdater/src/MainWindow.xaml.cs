@@ -141,11 +141,12 @@ public partial class MainWindow : Window
         {
             var proc = Process.GetProcessById(pid);
             try { proc.CloseMainWindow(); } catch { }
-            // Waits 10 s for a graceful close, then kills the whole process tree.
-            if (!proc.WaitForExit(10_000))
+            // Waits 10 s for a graceful close, then kills the whole process tree; both waits run
+            // off the UI thread, so the window keeps showing the step.
+            if (!await Task.Run(() => proc.WaitForExit(10_000)))
             {
                 proc.Kill(entireProcessTree: true);
-                proc.WaitForExit();
+                await proc.WaitForExitAsync();
             }
         }
         catch { }

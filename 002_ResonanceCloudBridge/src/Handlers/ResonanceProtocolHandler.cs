@@ -48,19 +48,19 @@ namespace ResonanceCloudBridge.Handlers
             // off.
             rawData[rawData.Length - 1] = 0;
 
-            var response_len = rawData.Length;
+            var responseLength = rawData.Length;
             var extendedLength = false;
 
             // Three length bytes are used only above 0xFFFF. A receiver can't tell which form it
             // has from the header alone, so FindPacket tries both.
-            if (response_len > 0xFFFF)
+            if (responseLength > 0xFFFF)
             {
                 extendedLength = true;
             }
 
-            var lenU = (Byte)((response_len >> 16) & 0xFF);
-            var lenH = (Byte)((response_len >> 8) & 0xFF);
-            var lenL = (Byte)(response_len & 0xFF);
+            var lenU = (Byte)((responseLength >> 16) & 0xFF);
+            var lenH = (Byte)((responseLength >> 8) & 0xFF);
+            var lenL = (Byte)(responseLength & 0xFF);
             var lenArr = extendedLength
                 ? new Byte[] { lenU, lenH, lenL }
                 : new Byte[] { lenH, lenL };

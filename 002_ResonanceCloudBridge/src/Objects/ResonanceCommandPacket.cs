@@ -31,9 +31,9 @@ namespace ResonanceCloudBridge.Objects
                     {
                         // Short 0x43 payloads are zero-padded to 10 bytes, e.g. a 3-byte value
                         // becomes 3 bytes plus 7 zeros, and LenLSB then reads 10.
-                        Byte[] _newPayload = new Byte[10];
-                        Array.Copy(value, _newPayload, value.Length);
-                        this._payload = _newPayload;
+                        Byte[] newPayload = new Byte[10];
+                        Array.Copy(value, newPayload, value.Length);
+                        this._payload = newPayload;
                     }
                     else
                     {
@@ -46,14 +46,14 @@ namespace ResonanceCloudBridge.Objects
         {
             get
             {
-                Byte _crc = 0;
+                Byte crc = 0;
 
                 foreach (Byte b in Payload)
                 {
-                    _crc ^= b;
+                    crc ^= b;
                 }
 
-                return _crc;
+                return crc;
             }
         }
         public Byte EOP { get; } = 0x6B;

@@ -79,9 +79,9 @@ namespace ResonanceCloudBridge.Pages
         /// </summary>
         private void OtoscopyControl_Loaded(object sender, RoutedEventArgs e)
         {
-            BrightnessSlider.ValueChanged += (_, d) => { Brightness = d.NewValue; };
-            ContrastSlider.ValueChanged += (_, m) => { Contrast = m.NewValue; };
-            ZoomSlider.ValueChanged += (_, p) => { ZoomFactor = p.NewValue; };
+            BrightnessSlider.ValueChanged += (_, args) => { Brightness = args.NewValue; };
+            ContrastSlider.ValueChanged += (_, args) => { Contrast = args.NewValue; };
+            ZoomSlider.ValueChanged += (_, args) => { ZoomFactor = args.NewValue; };
         }
 
         private void ToggleButtonEarSide_Click(object sender, RoutedEventArgs e)

@@ -37,7 +37,7 @@ namespace ResonanceCloudBridge.Pages
         }
         private void LoadPatientsList()
         {
-            Patients? oldseleectedpatient = MainWorker.SelectedPatient;
+            Patients? oldSelectedPatient = MainWorker.SelectedPatient;
 
             using (ResonanceContext context = new())
             {
@@ -55,9 +55,9 @@ namespace ResonanceCloudBridge.Pages
 
             // The earlier selection is matched by Guid, because the reload creates new objects. It
             // is restored only if that patient still passes the filter.
-            if (oldseleectedpatient != null && MainWorker.FilteredPatients.Any(p => p.Guid == oldseleectedpatient.Guid))
+            if (oldSelectedPatient != null && MainWorker.FilteredPatients.Any(p => p.Guid == oldSelectedPatient.Guid))
             {
-                PatientsListBox.SelectedItem = MainWorker.FilteredPatients.First(p => p.Guid == oldseleectedpatient.Guid);
+                PatientsListBox.SelectedItem = MainWorker.FilteredPatients.First(p => p.Guid == oldSelectedPatient.Guid);
             }
 
             PatientsListBox.Items.Refresh();
@@ -574,7 +574,7 @@ namespace ResonanceCloudBridge.Pages
                 tempPatients.Add(patient);
 
                 var payload = BuildPayload(device, tempPatients, transferIdKey);
-                ResonanceJsonExam serializedTest = new()
+                ResonanceJsonExam candidateExam = new()
                 {
                     DeviceName = device.SerialNumber?.Substring(0, 4) ?? "R15C",
                     DeviceSerialNumber = device.SerialNumber ?? string.Empty,
@@ -584,18 +584,18 @@ namespace ResonanceCloudBridge.Pages
                     ExamsGUID = payload.Subjects.SelectMany(s => s.Examinations.Select(e => e.ExamGuid)).ToList(),
                     ExamsDataGUID = payload.Subjects.SelectMany(s => s.Attachments.Select(a => a.AttachmentGuid)).ToList()
                 };
-                string serializedFinal = JsonSerializer.Serialize(serializedTest);
+                string serializedCandidate = JsonSerializer.Serialize(candidateExam);
 
                 // The size is counted in UTF-8 bytes of the outer envelope. This includes the
                 // inner payload, which is serialized once more as an escaped string.
-                if (Encoding.UTF8.GetByteCount(serializedFinal) > maxSizeInBytes)
+                if (Encoding.UTF8.GetByteCount(serializedCandidate) > maxSizeInBytes)
                 {
                     tempPatients.RemoveAt(tempPatients.Count - 1);
 
                     if (tempPatients.Count > 0)
                     {
                         var trimmedPayload = BuildPayload(device, tempPatients, transferIdKey);
-                        ResonanceJsonExam serializedFinalTest = new()
+                        ResonanceJsonExam trimmedExam = new()
                         {
                             DeviceName = device.SerialNumber?.Substring(0, 4) ?? "R15C",
                             DeviceSerialNumber = device.SerialNumber ?? string.Empty,
@@ -605,7 +605,7 @@ namespace ResonanceCloudBridge.Pages
                             ExamsGUID = trimmedPayload.Subjects.SelectMany(s => s.Examinations.Select(e => e.ExamGuid)).ToList(),
                             ExamsDataGUID = trimmedPayload.Subjects.SelectMany(s => s.Attachments.Select(a => a.AttachmentGuid)).ToList()
                         };
-                        payloads.Add(serializedFinalTest);
+                        payloads.Add(trimmedExam);
                         transferIdKey = Guid.NewGuid().ToString();
                     }
 
@@ -620,7 +620,7 @@ namespace ResonanceCloudBridge.Pages
             if (tempPatients.Count > 0)
             {
                 var finalPayload = BuildPayload(device, tempPatients, transferIdKey);
-                ResonanceJsonExam serializedFinalTest = new()
+                ResonanceJsonExam finalExam = new()
                 {
                     DeviceName = device.SerialNumber?.Substring(0, 4) ?? "R15C",
                     DeviceSerialNumber = device.SerialNumber ?? string.Empty,
@@ -630,7 +630,7 @@ namespace ResonanceCloudBridge.Pages
                     ExamsGUID = finalPayload.Subjects.SelectMany(s => s.Examinations.Select(e => e.ExamGuid)).ToList(),
                     ExamsDataGUID = finalPayload.Subjects.SelectMany(s => s.Attachments.Select(a => a.AttachmentGuid)).ToList()
                 };
-                payloads.Add(serializedFinalTest);
+                payloads.Add(finalExam);
             }
 
             return payloads;
@@ -704,13 +704,13 @@ namespace ResonanceCloudBridge.Pages
         /// marks the log row as succeeded and then deletes patients whose exams and pictures all
         /// belong to fully confirmed transfers. If no answer arrives, nothing changes locally.
         /// </summary>
-        public async Task PollTransferStateAndCleanAsync(string transferIdKey, CancellationToken cts)
+        public async Task PollTransferStateAndCleanAsync(string transferIdKey, CancellationToken cancellationToken)
         {
             // Task.Delay throws on cancellation, so the check below only catches a token that gets
             // cancelled afterwards.
-            await Task.Delay(2000, cts);
+            await Task.Delay(2000, cancellationToken);
 
-            if (cts.IsCancellationRequested)
+            if (cancellationToken.IsCancellationRequested)
             {
                 return;
             }
@@ -719,7 +719,7 @@ namespace ResonanceCloudBridge.Pages
             int maxAttempts = 3;
             TimeSpan delay = TimeSpan.FromSeconds(1);
 
-            string encodedTransferIdKey = "YOUR_INTEGRATION_ID_KEY";
+            string integrationIdKey = "YOUR_INTEGRATION_ID_KEY";
 
             ResonanceJsonRequest transferStateRequest = new()
             {
@@ -737,16 +737,16 @@ namespace ResonanceCloudBridge.Pages
             transferStateRequest.Headers.Add("PartitionKey", "");
             transferStateRequest.Headers.Add("RowKey", "");
             // The search value is the fixed prefix followed by the transfer id.
-            transferStateRequest.Headers.Add("SearchParameters", $"{encodedTransferIdKey}{transferIdKey}");
+            transferStateRequest.Headers.Add("SearchParameters", $"{integrationIdKey}{transferIdKey}");
             transferStateRequest.Headers.Add("SearchType", "Rowkey");
 
             ResonanceCloudTransferStateResponse[]? match = null;
 
-            while (attempt < maxAttempts && !cts.IsCancellationRequested)
+            while (attempt < maxAttempts && !cancellationToken.IsCancellationRequested)
             {
                 if (attempt > 0)
                 {
-                    await Task.Delay(delay, cts);
+                    await Task.Delay(delay, cancellationToken);
                 }
 
                 ++attempt;
@@ -756,7 +756,7 @@ namespace ResonanceCloudBridge.Pages
                     HttpResponseMessage checkResp = await ResonanceCloudHandler.RequestAsync(transferStateRequest);
                     checkResp.EnsureSuccessStatusCode();
 
-                    match = await checkResp.Content.ReadFromJsonAsync<ResonanceCloudTransferStateResponse[]>(cts);
+                    match = await checkResp.Content.ReadFromJsonAsync<ResonanceCloudTransferStateResponse[]>(cancellationToken);
                 }
                 catch (Exception ex)
                 {
@@ -781,7 +781,7 @@ namespace ResonanceCloudBridge.Pages
                     if (log != null)
                     {
                         context.CloudTransferLog.Remove(log);
-                        await context.SaveChangesAsync(cts);
+                        await context.SaveChangesAsync(cancellationToken);
                         Console.WriteLine($"CloudTransferLog {transferIdKey} removed.");
                     }
                     else
@@ -801,7 +801,7 @@ namespace ResonanceCloudBridge.Pages
                     updateLog.Succeeded = 1;
                     updateLog.Uploaded = 1;
                     context.CloudTransferLog.Update(updateLog);
-                    await context.SaveChangesAsync(cts);
+                    await context.SaveChangesAsync(cancellationToken);
                     Console.WriteLine($"CloudTransferLog {transferIdKey} marked as succeeded.");
                 }
                 else
@@ -827,7 +827,7 @@ namespace ResonanceCloudBridge.Pages
                     // Counted before the deletion, after which the query finds none.
                     int deletedCount = toDelete.Count();
                     context.Patients.RemoveRange(toDelete);
-                    await context.SaveChangesAsync(cts);
+                    await context.SaveChangesAsync(cancellationToken);
                     Console.WriteLine($"Deleted {deletedCount} patient(s) linked to transferId {transferIdKey}");
                 }
                 else

@@ -275,9 +275,9 @@ namespace ResonanceCloudBridge.Pages
                     }
 
                     // Build response packet
-                    byte[] data1 = ResonanceProtocolHandler.EncodeJson(new ResonanceJsonResponse { ResponseType = request.ExpectedResponseType, OriginalRequest = request.RequestType, OriginalRequestGUID = request.Guid, Body = response ?? string.Empty, HttpStatusCode = "OK" });
+                    byte[] stateData = ResonanceProtocolHandler.EncodeJson(new ResonanceJsonResponse { ResponseType = request.ExpectedResponseType, OriginalRequest = request.RequestType, OriginalRequestGUID = request.Guid, Body = response ?? string.Empty, HttpStatusCode = "OK" });
                     MainWorker.AddActivityMessage("Informing the device...");
-                    await SendDataAsync(data1);
+                    await SendDataAsync(stateData);
                     break;
                 // A ping gets no reply and no cloud call.
                 case "ping":

@@ -66,16 +66,16 @@ public partial class MainWindow : Window
 
             UpdateStep("Installing", "Running setup…", true);
             var setupLog = Path.Combine(_payload.LogDir, $"setup_{_payload.ManifestVersion}.log");
-            var exit = await Services.InstallerRunner.RunInnoAsync(installerPath, _payload.TargetDir, setupLog);
+            var exit = await InstallerRunner.RunInnoAsync(installerPath, _payload.TargetDir, setupLog);
             if (exit != 0) throw new InvalidOperationException($"Installer exit code {exit} (see log).");
 
             UpdateStep("Finalizing", "Verifying installation…", true);
             // Throws if AppExe is missing or has no version resource, which sends the flow to the
             // error path instead of relaunching.
-            _ = FileVersionInfo.GetVersionInfo(_payload.AppExe!).FileVersion!;
+            _ = FileVersionInfo.GetVersionInfo(_payload.AppExe).FileVersion!;
 
             UpdateStep("Relaunching", "", true);
-            Relaunch(_payload.AppExe!, _payload.AppArgs);
+            Relaunch(_payload.AppExe, _payload.AppArgs);
 
             // Shuts down only after Relaunch, which swallows its own errors, so a failed start
             // still ends the updater with code 0.
@@ -112,7 +112,7 @@ public partial class MainWindow : Window
     private void OnClose(object? sender, RoutedEventArgs e)
     {
         if (Equals(CloseBtn.Tag, "launch") && _payload is not null)
-            Relaunch(_payload.AppExe!, _payload.AppArgs);
+            Relaunch(_payload.AppExe, _payload.AppArgs);
         Application.Current.Shutdown();
     }
 
@@ -128,11 +128,10 @@ public partial class MainWindow : Window
         // Malformed base64 or JSON throws here and is shown as "Invalid arguments"; a JSON null
         // gives a null record.
         var json = Encoding.UTF8.GetString(Convert.FromBase64String(b64));
-        var p = JsonSerializer.Deserialize<UpdaterPayload>(json, new System.Text.Json.JsonSerializerOptions
+        return JsonSerializer.Deserialize<UpdaterPayload>(json, new JsonSerializerOptions
         {
             PropertyNameCaseInsensitive = true
         })!;
-        return p;
     }
 
     private static async Task EnsureMainAppClosedAsync(int pid)

@@ -120,7 +120,7 @@ namespace ResonanceCloudBridge.Handlers
                 
                 // A removal event fires for any USB device. The current device is dropped only
                 // when no device with this interface GUID is left.
-                if (UsbDevices.Count() == 0) {
+                if (UsbDevices.Length == 0) {
                     DisconnectDevice();
                 }
                 // Device still present, no action needed
@@ -231,7 +231,7 @@ namespace ResonanceCloudBridge.Handlers
                     if (_currentDevice is not null) {
                         var commandActualTime = new ResonanceCommandPacket() {
                             ID = (byte)ResonanceCommandType.ActualTime,
-                            Payload = new byte[] { (byte)MainWorker.SelectedLanguage }
+                            Payload = new byte[] { MainWorker.SelectedLanguage }
                         };
                         var commandActualTimeBytes = ResonanceProtocolHandler.EncodeCommand(commandActualTime);
                         await SendDataAsync(commandActualTimeBytes);
@@ -273,19 +273,19 @@ namespace ResonanceCloudBridge.Handlers
                         bool displayData = true;
                         // Ping requests are answered but not raised as received data, so
                         // keep-alives do not flood the consumer.
-                        if (decodedData is ResonanceJsonRequest)
+                        if (decodedData is ResonanceJsonRequest request)
                         {
-                            if (((ResonanceJsonRequest)decodedData).RequestType == "ping")
+                            if (request.RequestType == "ping")
                                 displayData = false;
                         }
-                        else if (decodedData is ResonanceCommandPacket)
+                        else if (decodedData is ResonanceCommandPacket packet)
                         {
                             // An Identification packet is treated as a serial number only when the
                             // whole packet is 50 bytes or less. Trailing NUL padding is trimmed
                             // off.
-                            if (actualData.Length <= 50 && ((ResonanceCommandPacket)decodedData).ID == (byte)ResonanceCommandType.Identification)
+                            if (actualData.Length <= 50 && packet.ID == (byte)ResonanceCommandType.Identification)
                             {
-                                var serialNumber = Encoding.UTF8.GetString(((ResonanceCommandPacket)decodedData).Payload).Trim('\0');
+                                var serialNumber = Encoding.UTF8.GetString(packet.Payload).Trim('\0');
                                 if(!string.IsNullOrEmpty(serialNumber))
                                 {
                                     SerialNumber = serialNumber;
@@ -416,7 +416,7 @@ namespace ResonanceCloudBridge.Handlers
                 MainWorker.SelectedDevice = ctx.Devices.OrderByDescending(x => x.LastConnection).FirstOrDefault(x => x.SerialNumber == serialNumber);
             }
             if(MainWorker.SelectedDevice is null) {
-                MainWorker.SelectedDevice ??= new Devices() {
+                MainWorker.SelectedDevice = new Devices() {
                     SerialNumber = serialNumber,
                     LastConnection = DateTime.UtcNow,
                     CloudRequestSettings = null

@@ -13,9 +13,7 @@ using AForge.Video;
 using AForge.Video.DirectShow;
 using ResonanceCloudBridge.CustomControls;
 using ResonanceCloudBridge.Entities;
-using DrawingColor = System.Drawing.Color;
 using DrawingGraphics = System.Drawing.Graphics;
-using MediaBrushes = System.Windows.Media.Brushes;
 
 namespace ResonanceCloudBridge.Pages
 {
@@ -296,14 +294,12 @@ namespace ResonanceCloudBridge.Pages
         /// </summary>
         private static Bitmap ApplyBrightnessContrast(Bitmap image, float brightness, float contrast)
         {
-            float shift = brightness;
-
             ColorMatrix matrix = new([
                 [contrast, 0, 0, 0, 0],
                 [0, contrast, 0, 0, 0],
                 [0, 0, contrast, 0, 0],
                 [0, 0, 0, 1, 0],
-                [shift, shift, shift, 0, 1]
+                [brightness, brightness, brightness, 0, 1]
             ]);
 
             using ImageAttributes imageAttributes = new();
@@ -357,7 +353,7 @@ namespace ResonanceCloudBridge.Pages
             // The capture thread swaps and disposes CurrentFrame under the same lock.
             lock (frameLock)
             {
-                CurrentFrame.Save(ms, System.Drawing.Imaging.ImageFormat.Jpeg);
+                CurrentFrame.Save(ms, ImageFormat.Jpeg);
             }
 
             string base64String = Convert.ToBase64String(ms.ToArray());

@@ -507,7 +507,7 @@ namespace ResonanceCloudBridge.Pages
 
                 // Existing rows are updated field by field. Patients not yet stored are inserted
                 // with the selected device's id.
-                List<Patients> existingPatients = [.. context.Patients.Where(p => incomingGuids.Contains((string)p.Guid))];
+                List<Patients> existingPatients = [.. context.Patients.Where(p => incomingGuids.Contains(p.Guid))];
                 HashSet<string?> existingGuids = [.. existingPatients.Select(p => p.Guid)];
 
                 foreach (Patients existingPatient in existingPatients)

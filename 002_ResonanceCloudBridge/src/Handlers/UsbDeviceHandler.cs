@@ -380,7 +380,7 @@ namespace ResonanceCloudBridge.Handlers
         {
             var jsonResponse = new ResonanceJsonResponse();
             bool sendResponse = false;
-            //1. Handle known Requests
+            //Handle known Requests
             var receivedJson = data as ResonanceJsonRequest;
             if (receivedJson is not null)
             {

@@ -228,7 +228,6 @@ namespace ResonanceCloudBridge.Pages
 
                     try
                     {
-                        // Fix type inference for ResonanceCloudTransferSubjectDataBody
                         var transferDataBody = JsonSerializer.Deserialize<ResonanceCloudTransferSubjectDataBody>(
                             request.Body?.ToString() ?? string.Empty
                         );

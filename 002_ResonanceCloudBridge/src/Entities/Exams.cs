@@ -14,7 +14,7 @@ public class Exams {
     public virtual CloudTransferLog CloudTransferLog { get; set; } = null!;
     // Reverse navigation collection for updating, saving ... one to many relations
     public virtual ICollection<ExamsData> ExamsData { get; set; } = new List<ExamsData>();
-    // not mapped to database, just for reading right eye data from navigation property!!
-    public virtual int ExamRightEye => ExamsData.Count(e => e.IsLeftEar == 0);
-    public virtual int ExamLeftEye => ExamsData.Count(e => e.IsLeftEar != 0);
+    // not mapped to database, just for reading right and left ear data from navigation property!!
+    public virtual int ExamRightEar => ExamsData.Count(e => e.IsLeftEar == 0);
+    public virtual int ExamLeftEar => ExamsData.Count(e => e.IsLeftEar != 0);
 }

@@ -47,9 +47,9 @@ public class Patients
 
     public override string ToString() {
         var teacher = !string.IsNullOrEmpty(HomeroomTeacher) ? " - Homeroom teacher: " + HomeroomTeacher : "";
-        var Student = !string.IsNullOrEmpty(StudentId) ? " - [" + StudentId + "]": "";
+        var student = !string.IsNullOrEmpty(StudentId) ? " - [" + StudentId + "]": "";
         // Empty name parts leave extra spaces, and the student and teacher suffixes are added only
         // when present.
-        return $"{Lastname} {Firstname} {AgeAndGender} {Birthdate?.ToString("dd/MM/yyyy")}{Student}{teacher}";
+        return $"{Lastname} {Firstname} {AgeAndGender} {Birthdate?.ToString("dd/MM/yyyy")}{student}{teacher}";
     }
 }

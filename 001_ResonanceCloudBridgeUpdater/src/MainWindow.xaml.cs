@@ -120,8 +120,8 @@ public partial class MainWindow : Window
     {
         // Arguments are read in pairs, so "--payload" counts only in an odd position, such as the
         // first argument.
-        var argsStr = Environment.GetCommandLineArgs().Skip(1).Chunk(2).FirstOrDefault(ch => ch[0] == "--payload");
-        var b64 = argsStr?.ElementAtOrDefault(1);
+        var payloadPair = Environment.GetCommandLineArgs().Skip(1).Chunk(2).FirstOrDefault(ch => ch[0] == "--payload");
+        var b64 = payloadPair?.ElementAtOrDefault(1);
         if (string.IsNullOrWhiteSpace(b64))
             throw new ArgumentException("Missing --payload");
 

@@ -19,9 +19,9 @@ namespace ResonanceCloudBridge.Pages
         /// A null exam closes the window; the null-conditional calls that follow avoid a null
         /// dereference after Close.
         /// </summary>
-        public void Init(Exams SelectedExam)
+        public void Init(Exams selectedExam)
         {
-            Exam = SelectedExam;
+            Exam = selectedExam;
             if (Exam == null)
             {
                 Close();

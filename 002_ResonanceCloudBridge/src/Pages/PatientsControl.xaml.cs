@@ -812,7 +812,7 @@ namespace ResonanceCloudBridge.Pages
 
                 // A transfer counts as pending until both flags are 1.
                 IQueryable<CloudTransferLog>? notUploadedTransferKeys = context.CloudTransferLog.Where(t => t.Uploaded == 0 || t.Succeeded == 0);
-                // The query is built lazily. Any, Count and RemoveRange each run it against the
+                // The query is built lazily. Any and the load below each run it against the
                 // current database state. A patient qualifies only if it has exams and none of its
                 // exams, nor any picture of those exams, is unstamped or tied to a pending transfer.
                 IQueryable<Patients>? toDelete = context.Patients
@@ -824,11 +824,11 @@ namespace ResonanceCloudBridge.Pages
 
                 if (toDelete.Any())
                 {
-                    // Counted before the deletion, after which the query finds none.
-                    int deletedCount = toDelete.Count();
-                    context.Patients.RemoveRange(toDelete);
+                    // Loaded once before the deletion, after which the query finds none.
+                    List<Patients> deletedPatients = [.. toDelete];
+                    context.Patients.RemoveRange(deletedPatients);
                     await context.SaveChangesAsync(cancellationToken);
-                    Console.WriteLine($"Deleted {deletedCount} patient(s) linked to transferId {transferIdKey}");
+                    Console.WriteLine($"Deleted {deletedPatients.Count} patient(s) linked to transferId {transferIdKey}");
                 }
                 else
                 {
